@@ -226,7 +226,7 @@ namespace KeyBoxManager
             //
             this.firmwareCombo.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.firmwareCombo.FormattingEnabled = true;
-            DirectoryInfo dir = new DirectoryInfo(Directory.GetCurrentDirectory() + @"\fw");
+            DirectoryInfo dir = new DirectoryInfo(Path.Combine(Directory.GetCurrentDirectory(), "fw"));
             this.mFwFiles = dir.GetFiles().Where(f => f.Name.EndsWith(".kbin")).ToArray();
             List<string> fwNames = new List<string>();
             for (int i = 0; i < this.mFwFiles.Length; ++i)
