@@ -81,8 +81,13 @@ try:
         with open(opts.flash_file, "wb") as f:
             f.write(flash[:written])
         os.remove(links.pop())
-        os.close(boot)
         os.close(boot_slave)
+        try:
+            while os.read(boot, 1):  # until avrdude closes the bootloader's port
+                pass
+        except OSError:
+            pass
+        os.close(boot)
         attrs[4] = attrs[5] = termios.B9600
         termios.tcsetattr(slave, termios.TCSANOW, attrs)
 finally:
