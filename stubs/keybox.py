@@ -92,5 +92,4 @@ try:
         termios.tcsetattr(slave, termios.TCSANOW, attrs)
 finally:
     for name in links:
-        if os.path.islink(name):
-            os.remove(name)
+        os.remove(name)
