@@ -106,7 +106,7 @@ namespace KeyBoxManager
                             serialListAfter = serialListAfter.Distinct().ToArray();
                             timer += 50;
                         }
-                        while (serialListAfter.Length <= serialListBefore.Length && timer <= 30000);
+                        while (!serialListAfter.Except(serialListBefore).Any() && timer <= 30000);
                         // 超时
                         if (timer >= 30000) {
                             args.Result = "升级超时...";
@@ -160,7 +160,7 @@ namespace KeyBoxManager
                     (s, args) => 
                     {
                         // 在原线程中得到结果
-                        this.upgrade_msg.Text = args.Result.ToString();
+                        this.upgrade_msg.Text = args.Error != null ? args.Error.Message : args.Result.ToString();
                         this.upgradeButton.Enabled = true;
                         return ;
                     }
@@ -227,7 +227,7 @@ namespace KeyBoxManager
             this.firmwareCombo.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.firmwareCombo.FormattingEnabled = true;
             DirectoryInfo dir = new DirectoryInfo(Path.Combine(Directory.GetCurrentDirectory(), "fw"));
-            this.mFwFiles = dir.GetFiles().Where(f => f.Name.EndsWith(".kbin")).ToArray();
+            this.mFwFiles = dir.Exists ? dir.GetFiles().Where(f => f.Name.EndsWith(".kbin")).ToArray() : new FileInfo[0];
             List<string> fwNames = new List<string>();
             for (int i = 0; i < this.mFwFiles.Length; ++i)
             {

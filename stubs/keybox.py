@@ -2,8 +2,9 @@
 """Stand-in for the KeyBox device (an ATmega32u4 on USB) and its AVR109 bootloader.
 
 Makes a pty and links its slave as the KeyBox's port. When that port is set to 1200 baud (the touch
-that resets the KeyBox), it links a second pty as the bootloader's port, answers the AVR109 commands
-that avrdude sends until E, writes the flash to FLASH_FILE and goes back to waiting for a touch.
+that resets the KeyBox), the port goes away and a second pty is linked as the bootloader's port, as a
+real KeyBox comes back on USB. It answers the AVR109 commands that avrdude sends until E, writes the
+flash to FLASH_FILE, links the KeyBox's port again and goes back to waiting for a touch.
 Its links are removed when it ends, also on SIGTERM."""
 import argparse, os, pty, signal, sys, termios, time, tty
 
@@ -76,6 +77,7 @@ try:
         attrs = termios.tcgetattr(slave)
         if attrs[5] != termios.B1200 or opts.no_reset:
             continue
+        os.remove(links.pop())
         boot, boot_slave = link(opts.boot_port)
         bootloader(boot)
         with open(opts.flash_file, "wb") as f:
@@ -88,6 +90,8 @@ try:
         except OSError:
             pass
         os.close(boot)
+        os.symlink(os.ttyname(slave), opts.port)
+        links.append(opts.port)
         attrs[4] = attrs[5] = termios.B9600
         termios.tcsetattr(slave, termios.TCSANOW, attrs)
 finally:

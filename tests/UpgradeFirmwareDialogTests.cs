@@ -105,6 +105,7 @@ namespace KeyBoxManager
         public void UpgradeStopsBeforeTheKeyBoxResets(DialogResult answer, bool firmware, string expected)
         {
             if (firmware) File.WriteAllText(Path.Combine(work, "fw", "1.0.kbin"), hexFirmware);
+            else Directory.Delete(Path.Combine(work, "fw"));
             Assert.Equal(expected, Upgrade(answer));
         }
 
