@@ -90,10 +90,9 @@ try:
         except OSError:
             pass
         os.close(boot)
-        os.symlink(os.ttyname(slave), opts.port)
-        links.append(opts.port)
-        attrs[4] = attrs[5] = termios.B9600
-        termios.tcsetattr(slave, termios.TCSANOW, attrs)
+        os.close(master)
+        os.close(slave)
+        master, slave = link(opts.port)
 finally:
     for name in links:
         os.remove(name)
